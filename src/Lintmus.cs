@@ -53,7 +53,7 @@ namespace Lintmus
                 return;
             }
 
-            browser.Manage().Timeouts().ImplicitlyWait(TimeSpan.FromSeconds(20));
+            browser.Manage().Timeouts().ImplicitWait = TimeSpan.FromSeconds(20);
 
             RunTests();
 
