@@ -88,9 +88,14 @@ namespace Lintmus
         }
 
         private static void RunTests() {
-            browser.Navigate().GoToUrl(jasmineRunnerUrl);
+            string status;
+            try {
+                browser.Navigate().GoToUrl(jasmineRunnerUrl);
 
-            var status = browser.FindElement(By.ClassName("description")).Text;
+                status = browser.FindElement(By.ClassName("description")).Text;
+            } catch (WebDriverException e) {
+                status = e.Message;
+            }
 
             if (Regex.IsMatch(status, @"(^|\D)0 failures"))
             {

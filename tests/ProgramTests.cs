@@ -73,6 +73,7 @@ namespace Lintmus.Tests
         {
             Assert.Equal(1, Run("CH", Page("10 specs, 10 failures in 0.02s")));
             Assert.True(Shows("10 specs, 10 failures in 0.02s"));
+            Assert.Equal(1, Run("CH", "about:blank"));
         }
 
         [Fact]
