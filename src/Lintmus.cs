@@ -39,7 +39,7 @@ namespace Lintmus
             }
 
             jasmineRunnerUrl = args[1];
-            Console.CancelKeyPress += new ConsoleCancelEventHandler(Console_CancelKeyPress);
+            Console.CancelKeyPress += Console_CancelKeyPress;
 
             var browserType = args[0].ToLower();
             if (browserType == "ff") {
